@@ -12,8 +12,8 @@ namespace Instalador;
 /// </summary>
 internal static class CloudFeed
 {
-    public const string BaseUrl = "https://updates.vendor.example";
-    public const string FeedUrl = BaseUrl + "/latest.json";
+    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("DESKZONES_UPDATES_URL") ?? "https://updates.vendor.example";
+    public static readonly string FeedUrl = BaseUrl + "/latest.json";
 
     public sealed class Latest
     {
@@ -56,8 +56,8 @@ internal static class CloudFeed
             .ConfigureAwait(false);
         resp.EnsureSuccessStatusCode();
         long total = resp.Content.Headers.ContentLength ?? -1;
-        await using var src = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false);
-        await using var fs = File.Create(zipPath);
+        using var src = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false);
+        using var fs = File.Create(zipPath);
         var buf = new byte[128 * 1024];
         long read = 0;
         int n;

@@ -134,7 +134,9 @@ namespace Instalador
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Fix High DPI blurring
+#if NET
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
         }
     }
 }
