@@ -62,7 +62,7 @@ public class Form1 : Form
             }
 
             status.Text = "Downloading DeskZones " + latest!.Version + "...";
-            var progress = new Progress<int>(v => bar.Value = Math.Min(v, 100));
+            var progress = new Progress<int>(v => bar.Value = v);
             string payload = await CloudFeed.DownloadAndExtractAsync(latest, Path.Combine(Path.GetTempPath(), "DeskZonesSetup"),
                 ((IProgress<int>)progress).Report);
 
