@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
-using Instalador;
 using Microsoft.Win32;
 using Xunit;
 using static Installer.Tests.FeedFixture;
