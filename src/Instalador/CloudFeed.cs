@@ -73,7 +73,7 @@ internal static class CloudFeed
         if (!string.IsNullOrWhiteSpace(latest.Sha256))
         {
             using var sha = System.Security.Cryptography.SHA256.Create();
-            var hash = System.Convert.ToHexString(sha.ComputeHash(File.ReadAllBytes(zipPath)))
+            var hash = Convert.ToHexString(sha.ComputeHash(File.ReadAllBytes(zipPath)))
                 .ToLowerInvariant();
             if (!hash.Equals(latest.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("SHA-256 mismatch.");

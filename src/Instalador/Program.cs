@@ -123,7 +123,6 @@ namespace Instalador
                     MessageBox.Show("Uninstall error: " + ex.Message, title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
-            return;
         }
     }
 
