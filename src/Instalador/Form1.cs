@@ -62,9 +62,9 @@ public class Form1 : Form
             }
 
             status.Text = "Downloading DeskZones " + latest!.Version + "...";
-            var progress = new Progress<int>(v => bar.Value = v);
+            IProgress<int> progress = new Progress<int>(v => bar.Value = v);
             string payload = await CloudFeed.DownloadAndExtractAsync(latest, Path.Combine(Path.GetTempPath(), "DeskZonesSetup"),
-                ((IProgress<int>)progress).Report);
+                progress.Report);
 
             string[] files = Directory.GetFiles(payload, "*", SearchOption.AllDirectories);
             for (int i = 0; i < files.Length; i++)
